@@ -1,0 +1,66 @@
+using System;
+using System.Web;
+
+namespace Valnovan
+{
+    public class ValnovanGenericHttpMod : ValnovanWebHttpMod
+    {
+        protected static bool IsResourceInCollection(HttpContext context, ValnovanConfigSection.ResourcePathCollection collection)
+        {
+            // Matching is case-sensitive. An entry ending in "/" matches as a prefix; any other
+            // entry must equal the path exactly. For example, "/app/public/" matches
+            // "/app/public/a.css", but "/app/login" does not match "/app/login/".
+            string resource = (collection.IsRelative) ? GetRequestedResourceRelativeToApplication(context) : context.Request.Path;
+
+            foreach (ValnovanConfigSection.ResourcePath element in collection)
+            {
+                if (element.Resource.EndsWith("/"))
+                {
+                    if (!resource.StartsWith(element.Resource))
+                    {
+                        continue;
+                    }
+                    return true;
+                }
+
+                if (resource == element.Resource)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        protected override bool IsRequestedResourceWhitelisted(HttpContext context, LogBuilder log)
+        {
+            // With no "valnovan" section, nothing is whitelisted.
+            ValnovanConfigSection section = (ValnovanConfigSection)context.GetSection("valnovan");
+            if ((section != null) && IsResourceInCollection(context, section.WhitelistedResources))
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        protected override bool ShouldRequestedResourceLogOff(HttpContext context, LogBuilder log)
+        {
+            ValnovanConfigSection section = (ValnovanConfigSection)context.GetSection("valnovan");
+            if ((section != null) && IsResourceInCollection(context, section.LogoffResources))
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        public override MachineConfiguration config
+        {
+            get
+            {
+                throw new NotImplementedException("This mod does not work");
+            }
+        }
+    }
+}
