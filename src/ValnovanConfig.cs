@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Configuration;
 using System.Drawing;
-using Microsoft.Web.Administration;
 using Microsoft.Web.Management.Client;
 using Microsoft.Web.Management.Client.Win32;
 using Microsoft.Web.Management.Server;
