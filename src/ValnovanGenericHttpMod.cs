@@ -1,10 +1,22 @@
 using System;
 using System.Web;
+using System.Web.Configuration;
 
 namespace Valnovan
 {
     public class ValnovanGenericHttpMod : ValnovanWebHttpMod
     {
+        protected override void InitializeOnce(HttpApplication application, LogBuilder warnings)
+        {
+            base.InitializeOnce(application, warnings);
+
+            ValnovanConfigSection section = (ValnovanConfigSection)WebConfigurationManager.GetSection("valnovan");
+            if (section != null)
+            {
+                ValnovanWebHttpMod._bakery.UseHttpOnly = section.HttpOnlyCookies;
+            }
+        }
+
         protected static bool IsResourceInCollection(HttpContext context, ValnovanConfigSection.ResourcePathCollection collection)
         {
             // Matching is case-sensitive. An entry ending in "/" matches as a prefix; any other
@@ -59,7 +71,12 @@ namespace Valnovan
         {
             get
             {
-                throw new NotImplementedException("This mod does not work");
+                lock (this)
+                {
+                    if (property_config == null)
+                        property_config = new MachineConfiguration(DefaultConfigKeyPath);
+                }
+                return property_config;
             }
         }
     }

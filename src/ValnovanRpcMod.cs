@@ -15,7 +15,17 @@ namespace Valnovan
 
 		public override MachineConfiguration config
 		{
-			get { throw (new NotImplementedException("This mod does not work")); }
+			get
+			{
+				lock (this)
+				{
+					if (property_config == null)
+					{
+						property_config = new MachineConfiguration(DefaultConfigKeyPath);
+					}
+				}
+				return (property_config);
+			}
 		}
 	}
 }

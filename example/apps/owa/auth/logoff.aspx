@@ -1,0 +1,1 @@
+<%@ Page Language="C#" %>OWA signed off

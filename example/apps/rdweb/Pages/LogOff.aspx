@@ -1,0 +1,1 @@
+<%@ Page Language="C#" %>RD Web signed off

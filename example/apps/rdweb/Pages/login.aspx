@@ -1,0 +1,1 @@
+<%@ Page Language="C#" %>RD Web sign-in page
