@@ -55,7 +55,7 @@ namespace Valnovan
                 Stream oldResponseFilter = context.Response.Filter;
                 // Everything written from here on is buffered until EndRequest, which decides
                 // whether any of it reaches the client.
-                context.Response.Filter = new ValnovanAdfsResponseFilter(requestLog);
+                context.Items[typeof(ValnovanAdfsResponseFilter)] = context.Response.Filter = new ValnovanAdfsResponseFilter(requestLog);
             }
             catch (Exception exception)
             {
@@ -77,9 +77,10 @@ namespace Valnovan
                 // buffered copy is sent later.
                 context.Response.ClearContent();
 
-                // EndRequest depends on BeginRequest having installed this filter; any other
-                // filter ends the request with an exception.
-                ValnovanAdfsResponseFilter filter = context.Response.Filter as ValnovanAdfsResponseFilter;
+                // EndRequest depends on BeginRequest having installed this filter; without it the
+                // request ends with an exception. It is read from Items, since a host may drop
+                // Response.Filter once the response has passed through it (Mono does).
+                ValnovanAdfsResponseFilter filter = context.Items[typeof(ValnovanAdfsResponseFilter)] as ValnovanAdfsResponseFilter;
                 if (filter == null)
                 {
                     throw new Exception("Response filter is of an unexpected type");

@@ -8,10 +8,16 @@ namespace Valnovan.Tests
         public WebHostFixture() : base(44400) { }
     }
 
+    [CollectionDefinition("web host")]
+    public class WebHostCollection : ICollectionFixture<WebHostFixture>
+    {
+    }
+
     /// <summary>
     /// The web modules through the example host, with Basic sign-in and the service stand-in.
     /// </summary>
-    public class WebModulesTests : IClassFixture<WebHostFixture>
+    [Collection("web host")]
+    public class WebModulesTests
     {
         private readonly ExampleHost _host;
 
