@@ -37,7 +37,7 @@ foreach (string path in new string[] { @\"SOFTWARE\MelmeRex\ValnovanIis\", @\"SO
 
 # One application per module, each with the built assemblies and valnovan.aspx.
 applications=""
-for app in /:root /app:app /RDWeb:rdweb /owa:owa /EWS:ews /ecp:ecp /Rpc:rpc /adfs/ls:adfs; do
+for app in /:root /app:app /RDWeb:rdweb /owa:owa /EWS:ews /ecp:ecp /Rpc:rpc /adfs/ls:adfs /autopush:autopush /Microsoft-Server-ActiveSync:activesync /rpcproxy:rpcproxy; do
     vpath=${app%%:*}
     folder="$run/apps/${app#*:}"
     cp -r "$root/example/apps/${app#*:}" "$folder"
@@ -89,7 +89,7 @@ for i in $(seq 1 60); do
     sleep 1
 done
 echo "Example host: https://localhost:$base/ (plain HTTP on port $((base + 1)))"
-for app in /app/index.html /RDWeb/Pages/default.html /owa/index.html /EWS/index.html /ecp/index.html /Rpc/index.html /adfs/ls/index.aspx; do
+for app in /app/index.html /RDWeb/Pages/default.html /owa/index.html /EWS/index.html /ecp/index.html /Rpc/index.html /adfs/ls/index.aspx /autopush/index.html /Microsoft-Server-ActiveSync/index.html /rpcproxy/index.html; do
     echo "  https://localhost:$base$app"
 done
 echo "Valnovan service stand-in: https://localhost:$service/ (users: example/users.txt); logs in $run"

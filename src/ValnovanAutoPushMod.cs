@@ -91,9 +91,13 @@ namespace Valnovan
         public override MachineConfiguration config
         {
             get
-            { 
-                // Accessing config always throws for this module.
-                throw new NotImplementedException("This mod does not work");
+            {
+                lock (this)
+                {
+                    if (property_config == null)
+                        property_config = new MachineConfiguration(DefaultConfigKeyPath);
+                }
+                return property_config;
             }
         }
     }

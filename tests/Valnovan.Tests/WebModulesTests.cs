@@ -164,12 +164,14 @@ namespace Valnovan.Tests
             ExampleHost.Reply reply = _failOpen.Get("/app/index.html", "alice");
             Assert.Equal(200, reply.Status);
             Assert.NotNull(reply.Cookie);
+            Assert.Equal(200, _failOpen.Get("/autopush/index.html", "alice").Status);
         }
 
         [Fact]
         public void FailClosedRefusesTheUser()
         {
             Assert.Equal(403, _failClosed.PassSecondFactor("/app/index.html", "alice").Status);
+            Assert.Equal(403, _failClosed.Get("/autopush/index.html", "alice").Status);
         }
     }
 
