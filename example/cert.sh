@@ -1,12 +1,14 @@
 #!/bin/sh
-# Makes one self-signed certificate for localhost (once), adds it to this machine's trust store,
-# and installs it for Mono's HttpListener on each port given.
+# Makes one self-signed certificate for localhost (once per machine, in /etc/ssl/valnovan-example),
+# adds it to this machine's trust store, and installs it for Mono's HttpListener on each port
+# given. Its subject carries the time it was made, so that Mono's store, which files certificates
+# by subject, never confuses it with an older one.
 # Usage: example/cert.sh PORT...
 set -e
-dir="$(cd "$(dirname "$0")/.." && pwd)/run/cert"
+dir=/etc/ssl/valnovan-example
 if [ ! -f "$dir/localhost.pem" ]; then
     mkdir -p "$dir"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/O=Valnovan example $(date +%s)/CN=localhost" \
         -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
         -keyout "$dir/localhost.key" -out "$dir/localhost.pem" 2>/dev/null
     openssl x509 -in "$dir/localhost.pem" -outform DER -out "$dir/localhost.cer"

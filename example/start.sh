@@ -71,8 +71,8 @@ http {
         listen 127.0.0.1:$base ssl;
         listen 127.0.0.1:$((base + 1));
         server_name localhost;
-        ssl_certificate $root/run/cert/localhost.pem;
-        ssl_certificate_key $root/run/cert/localhost.key;
+        ssl_certificate /etc/ssl/valnovan-example/localhost.pem;
+        ssl_certificate_key /etc/ssl/valnovan-example/localhost.key;
         location / {
             include /etc/nginx/fastcgi_params;
             fastcgi_param PATH_INFO "";
