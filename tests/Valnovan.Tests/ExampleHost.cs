@@ -52,6 +52,18 @@ namespace Valnovan.Tests
             get { return File.ReadAllText(Path.Combine(Root, "run", "host-" + _basePort, "service.log")); }
         }
 
+        /// <summary>All the host's event log entries, one text.</summary>
+        public string EventLog
+        {
+            get
+            {
+                StringBuilder entries = new StringBuilder();
+                foreach (string file in Directory.GetFiles(Path.Combine(Root, "run", "host-" + _basePort, "eventlog"), "*.log", SearchOption.AllDirectories))
+                    entries.Append(File.ReadAllText(file));
+                return entries.ToString();
+            }
+        }
+
         public class Reply
         {
             public int Status;

@@ -44,6 +44,14 @@ namespace Valnovan.Tests
         }
 
         [Fact]
+        public void RequestsAreLoggedToTheEventLogWithoutDebugLines()
+        {
+            _host.Get("/app/index.html", "erin");
+            Assert.Contains("Username being sent to Valnovan: erin", _host.EventLog);
+            Assert.DoesNotContain("Received HTTP Headers", _host.EventLog);
+        }
+
+        [Fact]
         public void RefusedPushGets403AndNoCookie()
         {
             ExampleHost.Reply page = _host.PassSecondFactor("/app/index.html", "bob");
@@ -177,7 +185,7 @@ namespace Valnovan.Tests
 
     public class TrustedProxyHostFixture : ExampleHost
     {
-        public TrustedProxyHostFixture() : base(44440, "VALNOVAN_PERMIT_INSECURE=1") { }
+        public TrustedProxyHostFixture() : base(44440, "VALNOVAN_PERMIT_INSECURE=1", "VALNOVAN_DEBUG=1") { }
     }
 
     public class TrustedProxyTests : IClassFixture<TrustedProxyHostFixture>
@@ -195,6 +203,15 @@ namespace Valnovan.Tests
             ExampleHost.Reply page = _host.PassSecondFactor("/app/index.html", "alice", false, "X-Forwarded-Proto: https", "X-Forwarded-For: 10.0.0.5");
             Assert.Equal(302, page.Status);
             Assert.NotNull(page.Cookie);
+        }
+
+        [Fact]
+        public void DebugSettingAddsDebugLinesWithCredentialsRedacted()
+        {
+            _host.Get("/app/index.html", "frank");
+            Assert.Contains("Received HTTP Headers", _host.EventLog);
+            Assert.Contains("Authorization: [redacted]", _host.EventLog);
+            Assert.DoesNotContain("ZnJhbms6cGFzc3dvcmQ=", _host.EventLog);
         }
 
         [Fact]
