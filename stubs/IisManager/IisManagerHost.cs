@@ -64,7 +64,7 @@ namespace Valnovan.IisManager
 
             ModuleDefinition definition = provider.GetModuleDefinition(this);
             IModule module = (IModule)Activator.CreateInstance(Type.GetType(definition.ClientModuleTypeName, true));
-            module.Initialize(this, new ModuleInfo(definition.Name, definition.ClientModuleTypeName));
+            module.Initialize(this, new ModuleInfo(definition.Name));
 
             foreach (ModulePageInfo registered in _pages)
             {

@@ -11,7 +11,6 @@ namespace Microsoft.Web.Management.Client
         Server,
         Site,
         Application,
-        Folder,
         File
     }
 
@@ -43,34 +42,24 @@ namespace Microsoft.Web.Management.Client
 
     public sealed class ModuleInfo
     {
-        public ModuleInfo(string name, string moduleTypeName)
+        public ModuleInfo(string name)
         {
             Name = name;
-            ModuleTypeName = moduleTypeName;
         }
 
         public string Name { get; private set; }
-        public string ModuleTypeName { get; private set; }
     }
 
     public sealed class ModulePageInfo
     {
         public ModulePageInfo(Module associatedModule, Type pageType, string title, string description, Image smallImage, Image largeImage)
         {
-            AssociatedModule = associatedModule;
             PageType = pageType;
             Title = title;
-            Description = description;
-            SmallImage = smallImage;
-            LargeImage = largeImage;
         }
 
-        public Module AssociatedModule { get; private set; }
         public Type PageType { get; private set; }
         public string Title { get; private set; }
-        public string Description { get; private set; }
-        public Image SmallImage { get; private set; }
-        public Image LargeImage { get; private set; }
     }
 
     public interface IControlPanel
