@@ -81,9 +81,11 @@ namespace Valnovan
 		private static bool HasServerFeatureById(UInt32 roleId)
 		{
 			try {
-				ManagementClass mc = new ManagementClass("Win32_ServerFeature");
-				foreach (ManagementObject mo in mc.GetInstances())
+				using (ManagementClass mc = new ManagementClass("Win32_ServerFeature"))
+				using (ManagementObjectCollection instances = mc.GetInstances())
+				foreach (ManagementObject mo in instances)
 				{
+					using (mo)
 					if ((UInt32)mo["ID"] == roleId)
 						return true;
 				}

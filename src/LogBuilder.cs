@@ -35,7 +35,7 @@ namespace Valnovan
 
 		public void Append(string text)
 		{
-			_builder.AppendLine(text);
+			_builder.Append(text);
 		}
 
 		public override string ToString()

@@ -63,6 +63,7 @@ namespace Valnovan
 									hostList.Add(entryValue.ToString());
 								}
 							}
+							insecureHostListKeyHandle.Close();
 
 							this.insecureConnectionTrustedHosts = hostList.ToArray();
 

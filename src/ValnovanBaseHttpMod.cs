@@ -545,7 +545,7 @@ namespace Valnovan {
         /// <returns>The UPN found for origUsername, or origUsername itself
         /// if no corresponding user was found in the domain.</returns>
         private static string GetUpnUsername(string origUsername, LogBuilder log) {
-            log.AppendDebugLine(string.Format("Valnovan has been configured for UPN username format. Translating from: " + origUsername));
+            log.AppendDebugLine(string.Format("Valnovan has been configured for UPN username format. Translating from: {0}", origUsername));
 
             // Retrieve FriendlyDomain name and friendly username from original username
             string friendlyUsername = "";
@@ -557,6 +557,10 @@ namespace Valnovan {
 
             // Lookup FQDN via FriendlyDomain name (e.g. DOMAIN.LOCAL => PROD.USA.DOMAIN.LOCAL)
             string fdqn = GetFdqnFromDomain(friendlyDomainName, log);
+            if (fdqn == null) {
+                // The domain's FQDN could not be found; passthrough username as fallback
+                return origUsername;
+            }
 
             // Translate FQDN into partial LDAP connection string - Base Distinquished Name path (e.g. PROD.USA.DOMAIN.LOCAL => DC=PROD,DC=USA,DC=DOMAIN.DC=LOCAL)
             string ldapConnectionString = GenerateBaseDN(fdqn, log);
@@ -574,7 +578,7 @@ namespace Valnovan {
                         // passthrough username as fallback
                         msg += "\nFalling back to SamAccountName";
 
-                        log.AppendDebugLine(String.Format(msg));
+                        log.AppendDebugLine(msg);
                         // The shared log is flushed here and again by the request handler later,
                         // so these lines can appear twice.
                         LogEvent(log, EventLogEntryType.Error);
@@ -658,12 +662,12 @@ namespace Valnovan {
                     }
                 }
 
-                // We didn't succeed after retries; allow our time sync to succeed/act like it did
+                // We didn't succeed after retries. Setting the sync time means requests in the next
+                // 60 seconds do not retry Valnovan; with fail open they fail open straight away.
+                _lastTimeSync = DateTime.UtcNow; // avoid hammering (!!)
+                _timeSyncFailOpen = true;
                 if (this.config.FailOpen) {
-                    // Setting the sync time means requests in the next 60 seconds fail open
-                    // straight away without retrying Valnovan.
-                    _lastTimeSync = DateTime.UtcNow; // avoid hammering (!!)
-                    _timeSyncFailOpen = true;
+                    // allow our time sync to succeed/act like it did
                     throw new FailOpenException();
                 }
             }

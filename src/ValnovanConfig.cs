@@ -21,9 +21,7 @@ namespace Valnovan
 
             controlPanelService.RegisterPage(new ModulePageInfo(this, typeof(ValnovanGenericHttpModPage), "Valnovan Security", "Configure the Valnovan Security Module", iconBitmap, iconBitmap));
             controlPanelService.RegisterPage(new ModulePageInfo(this, typeof(ValnovanRdWebModPage), "Valnovan Security: RD Web", "Configure the Valnovan Security RdWeb Module", iconBitmap, iconBitmap));
-            // Has the same title and description as the RD Web page; the two differ only in page
-            // type.
-            controlPanelService.RegisterPage(new ModulePageInfo(this, typeof(ValnovanRpcModPage), "Valnovan Security: RD Web", "Configure the Valnovan Security RdWeb Module", iconBitmap, iconBitmap));
+            controlPanelService.RegisterPage(new ModulePageInfo(this, typeof(ValnovanRpcModPage), "Valnovan Security: RD Gateway", "Configure the Valnovan Security RdGateway Module", iconBitmap, iconBitmap));
             controlPanelService.RegisterPage(new ModulePageInfo(this, typeof(ValnovanAdfsModPage), "Valnovan Security: ADFS", "Configure the Valnovan Security ADFS Module", iconBitmap, iconBitmap));
         }
 

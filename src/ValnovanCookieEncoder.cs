@@ -175,8 +175,9 @@ namespace Valnovan {
         /// </summary>
         protected byte[] ComputeHash(byte[] input) {
 
-            System.Security.Cryptography.HMACSHA256 hmac = new System.Security.Cryptography.HMACSHA256(this._key);
-            return hmac.ComputeHash(input);
+            using (System.Security.Cryptography.HMACSHA256 hmac = new System.Security.Cryptography.HMACSHA256(this._key)) {
+                return hmac.ComputeHash(input);
+            }
         }
 
         // We declare this field because we want a safe UTF8 encoding; i.e. one that

@@ -38,8 +38,6 @@ namespace Valnovan
         {
             using (Microsoft.Web.Administration.ServerManager serverManager = new Microsoft.Web.Administration.ServerManager())
             {
-                // Writes at the folder level, while UpdateUi reads at the application level, so in
-                // a subfolder the button text can disagree with the change just made.
                 Microsoft.Web.Administration.Configuration config =
                     serverManager.GetWebConfiguration(Connection.ConfigurationPath.SiteName, Connection.ConfigurationPath.ApplicationPath + Connection.ConfigurationPath.FolderPath);
 
@@ -63,7 +61,7 @@ namespace Valnovan
             using (Microsoft.Web.Administration.ServerManager serverManager = new Microsoft.Web.Administration.ServerManager())
             {
                 Microsoft.Web.Administration.Configuration config =
-                    serverManager.GetWebConfiguration(Connection.ConfigurationPath.SiteName, Connection.ConfigurationPath.ApplicationPath);
+                    serverManager.GetWebConfiguration(Connection.ConfigurationPath.SiteName, Connection.ConfigurationPath.ApplicationPath + Connection.ConfigurationPath.FolderPath);
 
                 if (IisMgmt.HasHttpModule(config, ModuleType.Name))
                 {

@@ -11,6 +11,7 @@ namespace Microsoft.Web.Management.Client
         Server,
         Site,
         Application,
+        Folder,
         File
     }
 

@@ -30,7 +30,23 @@ namespace Valnovan.Tests
             ModulePage page = Open(pathType, "Default Web Site", application, out pageInfo);
             Assert.Equal("Valnovan Security", pageInfo.Title);
             Assert.IsType<ValnovanGenericHttpModPage>(page);
+            ClickTwice(page, webConfig);
+        }
 
+        /// <summary>
+        /// IIS Manager can keep a page shown when the user moves on to a folder of the application.
+        /// </summary>
+        [Fact]
+        public void ButtonOnAFolderShowsTheStateOfThatFoldersWebConfig()
+        {
+            string webConfig = Path.Combine(IisMgmtTests.MakeApplicationHost(), "app", "sub", "web.config");
+            ModulePage page = new ValnovanGenericHttpModPage();
+            ((IModulePage)page).Initialize(new Connection(new ManagementConfigurationPath(ConfigurationPathType.Folder, "Default Web Site", "/app", "/sub")));
+            ClickTwice(page, webConfig);
+        }
+
+        private static void ClickTwice(ModulePage page, string webConfig)
+        {
             using (Form window = new Form())
             {
                 window.Controls.Add(page);

@@ -10,8 +10,9 @@ namespace Valnovan.Tests
 {
     /// <summary>
     /// UpdateValnovanTime against a service that answers every ping with one status: a 4xx is not
-    /// retried and does not fail open, a 5xx is retried and then fails open. Settings go to a
-    /// registry folder of the test's own.
+    /// retried and does not fail open, a 5xx is retried and then fails open, or with fail open off
+    /// is not retried again until the interval ends. Settings go to a registry folder of the test's
+    /// own.
     /// </summary>
     public class TimeSyncTests
     {
@@ -62,7 +63,7 @@ namespace Valnovan.Tests
         }
 
         [Fact]
-        public void A4xxIsNotRetriedWhileA5xxIsRetriedThenFailsOpen()
+        public void A4xxIsNotRetriedWhileA5xxIsRetriedOncePerInterval()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "valnovan-registry-" + Guid.NewGuid().ToString("N")));
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ValnovanBaseHttpMod.DefaultConfigKeyPath))
@@ -78,6 +79,14 @@ namespace Valnovan.Tests
 
             Assert.Equal(1, Pings(401, () => mod.Sync(new LogBuilder())));
             Assert.Equal(ValnovanBaseHttpMod.TIME_SYNC_RETRIES, Pings(503, () => Assert.Throws<FailOpenException>(() => mod.Sync(new LogBuilder()))));
+
+            // Without fail open the next request in the interval does not retry either.
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ValnovanBaseHttpMod.DefaultConfigKeyPath))
+            {
+                key.SetValue("FailOpen", 0, RegistryValueKind.DWord);
+            }
+            TimeSyncMod failClosed = new TimeSyncMod();
+            Assert.Equal(ValnovanBaseHttpMod.TIME_SYNC_RETRIES, Pings(503, () => { failClosed.Sync(new LogBuilder()); failClosed.Sync(new LogBuilder()); }));
         }
     }
 }
