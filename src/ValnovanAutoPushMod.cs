@@ -94,10 +94,10 @@ namespace Valnovan
             {
                 lock (this)
                 {
-                    if (property_config == null)
-                        property_config = new MachineConfiguration(DefaultConfigKeyPath);
+                    if (_config == null)
+                        _config = new MachineConfiguration(DefaultConfigKeyPath);
                 }
-                return property_config;
+                return _config;
             }
         }
     }

@@ -67,9 +67,9 @@ namespace Valnovan {
         protected static ValnovanCookieEncoder _cookieEncoder;
 
         /// <summary>
-        /// Never assigned in this code. Configuration is read through the abstract config property.
+        /// Backing field of the config property; each module creates it on first use.
         /// </summary>
-        protected MachineConfiguration property_config;
+        protected MachineConfiguration _config;
 
         // Client object for Valnovan Web
         internal static ValnovanApiClient _client;

@@ -94,12 +94,12 @@ namespace Valnovan
 			{
 				lock (this)
 				{
-					if (property_config == null)
+					if (_config == null)
 					{
-						property_config = new MachineConfiguration(ValnovanRdWebMod.RdConfigKeyPath);
+						_config = new MachineConfiguration(ValnovanRdWebMod.RdConfigKeyPath);
 					}
 				}
-				return (property_config);
+				return (_config);
 			}
 		}
 	}

@@ -19,12 +19,12 @@ namespace Valnovan
 			{
 				lock (this)
 				{
-					if (property_config == null)
+					if (_config == null)
 					{
-						property_config = new MachineConfiguration(DefaultConfigKeyPath);
+						_config = new MachineConfiguration(DefaultConfigKeyPath);
 					}
 				}
-				return (property_config);
+				return (_config);
 			}
 		}
 	}
