@@ -77,14 +77,13 @@ namespace Valnovan
             }
 
             log.AppendLine("Authentication failed; redirecting to valnovan.aspx");
-            string pathPart1, pathPart2, pathPart3, redirectPath, queryStringPart;
-            // pathPart1 already ends in "valnovan". AppendTrailingSlash turns it into "/app/valnovan/", so
+            string requestPath, requestFileNodeName, redirectPath, queryString;
+            // requestPath already ends in "valnovan". AppendTrailingSlash turns it into "/app/valnovan/", so
             // redirectPath is "/app/valnovan/valnovan.aspx".
-            GetRedirectToValnovanUrl(context, username, out pathPart1, out pathPart2, out queryStringPart);
+            GetRedirectToValnovanUrl(context, username, out requestPath, out requestFileNodeName, out queryString);
 
-            pathPart3 = VirtualPathUtility.AppendTrailingSlash(pathPart1);
-            redirectPath = string.Format("{0}{1}", pathPart3, pathPart2);
-            string entireAddress = string.Format("{0}?{1}", redirectPath, queryStringPart);
+            redirectPath = string.Format("{0}{1}", VirtualPathUtility.AppendTrailingSlash(requestPath), requestFileNodeName);
+            string entireAddress = string.Format("{0}?{1}", redirectPath, queryString);
 
 
             // valnovan.aspx itself is not redirected, which would otherwise loop. It runs and returns
