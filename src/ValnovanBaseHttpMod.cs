@@ -448,22 +448,20 @@ namespace Valnovan {
 
             if (logonuserUsername != null) {
 
-                int posForwardSlash = -1;
-                int posAtSign = -1;
-                posForwardSlash = logonuserUsername.IndexOf(@"\");
-                posAtSign = logonuserUsername.IndexOf("@");
+                int posBackslash = logonuserUsername.IndexOf(@"\");
+                int posAtSign = logonuserUsername.IndexOf("@");
 
-                if (posAtSign == -1 && posForwardSlash != -1) {
-                    exactUsername = logonuserUsername.Substring(posForwardSlash + 1);
-                    friendlyDomain = logonuserUsername.Substring(0, posForwardSlash);
-                } else if (posAtSign != -1 && posForwardSlash == -1) {
+                if (posAtSign == -1 && posBackslash != -1) {
+                    exactUsername = logonuserUsername.Substring(posBackslash + 1);
+                    friendlyDomain = logonuserUsername.Substring(0, posBackslash);
+                } else if (posAtSign != -1 && posBackslash == -1) {
                     exactUsername = logonuserUsername.Substring(0, posAtSign);
                     friendlyDomain = logonuserUsername.Substring(posAtSign + 1);
-                } else if (posAtSign != -1 && posForwardSlash != -1) {
+                } else if (posAtSign != -1 && posBackslash != -1) {
                     // Both separators are present: whichever comes first decides the format.
-                    if (posForwardSlash < posAtSign) {
-                        exactUsername = logonuserUsername.Substring(posForwardSlash + 1);
-                        friendlyDomain = logonuserUsername.Substring(0, posForwardSlash);
+                    if (posBackslash < posAtSign) {
+                        exactUsername = logonuserUsername.Substring(posBackslash + 1);
+                        friendlyDomain = logonuserUsername.Substring(0, posBackslash);
                     } else {
                         exactUsername = logonuserUsername.Substring(0, posAtSign);
                         friendlyDomain = logonuserUsername.Substring(posAtSign + 1);
@@ -483,7 +481,7 @@ namespace Valnovan {
         }
 
 
-        public static string GetFdqnFromDomain(string friendlyDomainName, LogBuilder log) {
+        public static string GetFqdnFromDomain(string friendlyDomainName, LogBuilder log) {
             try {
                 Domain activeDirectoryDomain =
                     Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, friendlyDomainName));
@@ -556,17 +554,17 @@ namespace Valnovan {
             log.AppendDebugLine(String.Format("Split into user = {0}; domain = {1}", friendlyUsername, friendlyDomainName));
 
             // Lookup FQDN via FriendlyDomain name (e.g. DOMAIN.LOCAL => PROD.USA.DOMAIN.LOCAL)
-            string fdqn = GetFdqnFromDomain(friendlyDomainName, log);
-            if (fdqn == null) {
+            string fqdn = GetFqdnFromDomain(friendlyDomainName, log);
+            if (fqdn == null) {
                 // The domain's FQDN could not be found; passthrough username as fallback
                 return origUsername;
             }
 
             // Translate FQDN into partial LDAP connection string - Base Distinquished Name path (e.g. PROD.USA.DOMAIN.LOCAL => DC=PROD,DC=USA,DC=DOMAIN.DC=LOCAL)
-            string ldapConnectionString = GenerateBaseDN(fdqn, log);
+            string ldapConnectionString = GenerateBaseDN(fqdn, log);
 
             // Connect to LDAP given Domain's base DN string and retrieve corresponding UPN
-            using (PrincipalContext principal = new PrincipalContext(ContextType.Domain, fdqn, ldapConnectionString)) {
+            using (PrincipalContext principal = new PrincipalContext(ContextType.Domain, fqdn, ldapConnectionString)) {
                 // Retrieve UPN record for specified SAM username within given Principal context
                 using (UserPrincipal upn = UserPrincipal.FindByIdentity(principal, origUsername)) {
                     if (upn != null) {

@@ -29,10 +29,10 @@ namespace Valnovan.Exchange
 
 		private bool IsSystemMailboxSamAccountName(string samAccountName)
 		{
-			int lastBackslash = samAccountName.IndexOf('\\');
-			if (lastBackslash != -1)
+			int backslashIndex = samAccountName.IndexOf('\\');
+			if (backslashIndex != -1)
 			{
-				samAccountName = samAccountName.Substring(lastBackslash + 1);
+				samAccountName = samAccountName.Substring(backslashIndex + 1);
 			}
 
 			if (samAccountName.Length != 20)
