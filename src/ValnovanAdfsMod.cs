@@ -219,27 +219,27 @@ namespace Valnovan
             xml.XmlResolver = null;
             xml.LoadXml(rawXml);
 
-            string username = GetSamlAttriubteValue(xml, "http://schemas.microsoft.com/ws/2008/06/identity/claims", "windowsaccountname");
+            string username = GetSamlAttributeValue(xml, "http://schemas.microsoft.com/ws/2008/06/identity/claims", "windowsaccountname");
             if (!String.IsNullOrEmpty(username))
             {
                 return username;
             }
-            username = GetSamlAttriubteValue(xml, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims", "upn");
+            username = GetSamlAttributeValue(xml, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims", "upn");
             if (!String.IsNullOrEmpty(username))
             {
                 return username;
             }
-            username = GetSamlAttriubteValue(xml, "http://schemas.xmlsoap.org/claims", "UPN");
+            username = GetSamlAttributeValue(xml, "http://schemas.xmlsoap.org/claims", "UPN");
             if (!String.IsNullOrEmpty(username))
             {
                 return username;
             }
-            username = GetSamlAttriubteValue(xml, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims", "emailaddress");
+            username = GetSamlAttributeValue(xml, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims", "emailaddress");
             if (!String.IsNullOrEmpty(username))
             {
                 return username;
             }
-            username = GetSamlAttriubteValue(xml, "http://schemas.xmlsoap.org/claims", "EmailAddress");
+            username = GetSamlAttributeValue(xml, "http://schemas.xmlsoap.org/claims", "EmailAddress");
             if (!String.IsNullOrEmpty(username))
             {
                 return username;
@@ -250,7 +250,7 @@ namespace Valnovan
             throw new Exception(String.Format("Unable to parse username from SAML token:\n\n{0}", rawXml));
         }
 
-        private static string GetSamlAttriubteValue(XmlDocument xml, String attributeNamespace, String attributeName)
+        private static string GetSamlAttributeValue(XmlDocument xml, String attributeNamespace, String attributeName)
         {
             // Matches the literal prefixed name "saml:Attribute", so a token using another prefix
             // for the same namespace is not found.
