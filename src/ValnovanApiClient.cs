@@ -164,7 +164,7 @@ namespace Valnovan
 
         public long GetValnovanTime()
         {
-            int timeout = 10000;  // Connection timeout of 10s
+            int timeout = ValnovanBaseHttpMod.TIME_SYNC_REQUEST_TIMEOUT_MSEC;
 
             Dictionary<string, String> parameters = new Dictionary<string, String>();
             Dictionary<string, Object> response = _client.JSONApiCall<Dictionary<string, Object>>("GET", "/auth/v2/ping", parameters, timeout);
