@@ -81,7 +81,7 @@ namespace Valnovan
                 }
                 catch (Exception e)
                 {
-                    log.AppendLine(String.Format("WARNING: Failed to preauth user {0} - attempt {1}: {2}", username, i, e.ToString()));
+                    log.AppendLine(String.Format("WARNING: Failed to preauth user {0} - attempt {1}: {2}", username, i, e));
                 }
             }
             if (failopen)

@@ -67,7 +67,7 @@ namespace Valnovan
 
                     if (IsValnovanAuthenticatedRequest(context, username, log))
                     {
-                        log.AppendLine(String.Format("Authentication succeeded"));
+                        log.AppendLine("Authentication succeeded");
                     }
                     else
                     {

@@ -125,9 +125,7 @@ namespace Valnovan {
                 if (!_initialized) {
                     // Double-checked initialization: IIS creates several module instances, but the
                     // static state must be built once.
-                    object initializationLock = _initializationLock;
-                    Monitor.Enter(initializationLock);
-                    try {
+                    lock (_initializationLock) {
                         log.AppendDebugLine("Performing one-time module initialization");
 
                         if (!_initialized) {
@@ -147,8 +145,6 @@ namespace Valnovan {
                             // call tries again.
                             _initialized = true;
                         }
-                    } finally {
-                        Monitor.Exit(initializationLock);
                     }
                 }
 
@@ -490,7 +486,7 @@ namespace Valnovan {
                 return activeDirectoryDomain.Name;
             } catch (DirectoryServicesCOMException e) {
                 log.AppendLine(string.Format("Failed to determine FQDN from FriendlyDomain {0}\nError:\n{1}",
-                    friendlyDomainName, e.Message.ToString()));
+                    friendlyDomainName, e.Message));
                 return null;
             }
         }

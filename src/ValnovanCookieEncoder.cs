@@ -122,7 +122,7 @@ namespace Valnovan {
                 throw new Exception("Expired cookie");
 
             // Expiry is logged as an unspecified-kind DateTime counted from 1970-01-01.
-            log.AppendLine(string.Format("Cookie valid until {0}", (new DateTime(1970, 1, 1)).AddSeconds((double)expires)));
+            log.AppendLine(string.Format("Cookie valid until {0}", (new DateTime(1970, 1, 1)).AddSeconds(expires)));
 
             return value;
         }
